@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 internal static class Installer
 {
-    private const string ExtensionFolder = "TorsaNor-CEP";
+    internal const string ExtensionFolder = "TorsaNor-CEP";
     private const string ResourceName = "TorsaNorPayload.zip";
     private const string StateKey = @"Software\TorsaNor\PANTONE Smart Color";
     private static readonly string[] CepVersions = new string[] { "8", "9", "10", "11", "12" };

@@ -83,7 +83,7 @@ internal sealed class InstallerWizard : Form
             if(MessageBox.Show("恢复当前安装位置的上一次版本？当前版本也会先备份，不会清理历史备份。旧版可能缺少最新安全修复，仅建议用于排障。","KnotColor 恢复",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;
             // Any interrupted operation left in the state folder is recovered first. The previous
             // version is restored only when nothing was pending, so one click never performs both.
-            try{int recovered=InstallSafety.RecoverPending(Installer.BackupRoot,InstallSafety.StateRoot); if(recovered==0)InstallSafety.RestorePrevious(Path.Combine(plan.TargetRoot,"KnotColor-CEP"),Installer.BackupRoot,InstallSafety.StateRoot); MessageBox.Show("版本恢复完成，请重新启动 Illustrator。","KnotColor");page=0;Render();}
+            try{int recovered=InstallSafety.RecoverPending(Installer.BackupRoot,InstallSafety.StateRoot); if(recovered==0)InstallSafety.RestorePrevious(Path.Combine(plan.TargetRoot,Installer.ExtensionFolder),Installer.BackupRoot,InstallSafety.StateRoot); MessageBox.Show("版本恢复完成，请重新启动 Illustrator。","KnotColor");page=0;Render();}
             catch(Exception exception){completionDetails=exception.Message;page=3;Render();}
         };
         installStatus.SetBounds(56, 454, 716, 24); installStatus.BackColor = Color.Transparent; installStatus.ForeColor=Color.FromArgb(199,179,255); installStatus.AutoEllipsis=true;
@@ -222,13 +222,13 @@ internal sealed class InstallerWizard : Form
         if (page == 0)
         {
             title.Text = plan.IsUpgrade ? "让色彩工作流，保持最新。" : "让每一个色号，落到画板上。";
-            body.Text = (plan.IsUpgrade ? "安装类型：升级安装" : "安装类型：首次安装") + "\r\n\r\nIllustrator：" + plan.IllustratorSummary + "\r\n\r\n安装位置：" + Path.Combine(plan.TargetRoot, "KnotColor-CEP") + "\r\n\r\n继续前请保存工作，并完全退出 Illustrator。";
+            body.Text = (plan.IsUpgrade ? "安装类型：升级安装" : "安装类型：首次安装") + "\r\n\r\nIllustrator：" + plan.IllustratorSummary + "\r\n\r\n安装位置：" + Path.Combine(plan.TargetRoot, Installer.ExtensionFolder) + "\r\n\r\n继续前请保存工作，并完全退出 Illustrator。";
             next.Text = "继续  →";
         }
         else if (page == 1)
         {
             title.Text = plan.IsUpgrade ? "准备好，更新你的 KnotColor。" : "准备好，开始新的色彩工作流。";
-            body.Text = (plan.IsUpgrade ? "确认升级安装。已安装的旧插件将先备份，再更新至新版本。" : "确认首次安装。将为当前 Illustrator 配置 KnotColor 插件。")+"\r\n\r\n目标位置："+Path.Combine(plan.TargetRoot,"KnotColor-CEP")+"\r\n\r\n其他已知旧副本会保留在备份目录，可按需恢复。"; 
+            body.Text = (plan.IsUpgrade ? "确认升级安装。已安装的旧插件将先备份，再更新至新版本。" : "确认首次安装。将为当前 Illustrator 配置 KnotColor 插件。")+"\r\n\r\n目标位置："+Path.Combine(plan.TargetRoot,Installer.ExtensionFolder)+"\r\n\r\n其他已知旧副本会保留在备份目录，可按需恢复。"; 
             next.Text = plan.IsUpgrade ? "确认更新" : "开始安装";
         }
         else if (page == 2)
