@@ -155,8 +155,7 @@ internal static class InstallSafety
             // The journal is written before the mark, so a mark without one moved nothing.
             if (File.Exists(file))
             {
-                using (FileStream stream = File.OpenRead(file))
-                    RollBack((KnotJournal)new DataContractJsonSerializer(typeof(KnotJournal)).ReadObject(stream));
+                RollBack(LoadJournal(file));
                 recovered++;
             }
             File.Delete(mark);
@@ -195,9 +194,7 @@ internal static class InstallSafety
             {
                 string file = Path.Combine(folder, "journal.json");
                 if (!File.Exists(file)) continue;
-                KnotJournal journal;
-                using (FileStream stream = File.OpenRead(file))
-                    journal = (KnotJournal)new DataContractJsonSerializer(typeof(KnotJournal)).ReadObject(stream);
+                KnotJournal journal = LoadJournal(file);
                 // Ids begin with their UTC time, so the larger id is the newer backup.
                 foreach (KnotMove move in journal.Moves)
                     if (Same(move.Source, target) && KnownPlugin(move.Backup) && (newestId == null || string.CompareOrdinal(journal.Id, newestId) > 0))
@@ -291,5 +288,11 @@ internal static class InstallSafety
     {
         using (FileStream stream = File.Create(Path.Combine(transaction, "journal.json")))
             new DataContractJsonSerializer(typeof(KnotJournal)).WriteObject(stream, journal);
+    }
+
+    private static KnotJournal LoadJournal(string file)
+    {
+        using (FileStream stream = File.OpenRead(file))
+            return (KnotJournal)new DataContractJsonSerializer(typeof(KnotJournal)).ReadObject(stream);
     }
 }
