@@ -48,6 +48,11 @@ public sealed class InstallerTests : IDisposable
         return Regex.Match(File.ReadAllText(Path.Combine(folder, "CSXS", "manifest.xml")), "ExtensionBundleVersion=\"([^\"]*)\"").Groups[1].Value;
     }
 
+    private static string JournalPath(string summary)
+    {
+        return summary.Split(new[] { "恢复与事务日志：" }, StringSplitOptions.None)[1].Split('\r')[0];
+    }
+
     private static string Text(Form form, string label)
     {
         return form.Controls.OfType<Label>().Select(l => l.Text).First(t => t.Contains(label));
@@ -81,7 +86,7 @@ public sealed class InstallerTests : IDisposable
         Assert.Equal("1.0.0", VersionAt(target));
         Assert.True(File.Exists(Path.Combine(target, "index.html")));
         Assert.Contains("已停用并备份 0 份旧插件", summary);
-        string journal = summary.Split(new[] { "恢复与事务日志：" }, StringSplitOptions.None)[1].Split('\r')[0];
+        string journal = JournalPath(summary);
         Assert.True(File.Exists(journal));
         Assert.Contains(root, InstallSafety.RegisteredRoots(InstallSafety.StateRoot));
     }
@@ -99,7 +104,7 @@ public sealed class InstallerTests : IDisposable
         Assert.Contains("来源：" + other, summary);
         Assert.False(Directory.Exists(other));
         Assert.Equal("1.0.0", VersionAt(target));
-        string journal = File.ReadAllText(summary.Split(new[] { "恢复与事务日志：" }, StringSplitOptions.None)[1].Split('\r')[0]);
+        string journal = File.ReadAllText(JournalPath(summary));
         Assert.Contains("0.9.0", journal);
         Assert.Contains("0.8.0", journal);
         string[] backups = Directory.GetDirectories(Directory.GetDirectories(Installer.BackupRoot, "TorsaNor-transaction-*").Single());
