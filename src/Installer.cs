@@ -250,16 +250,13 @@ internal static class Installer
             extensionRoots.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Common Files", "Adobe", "CEP", "extensions"));
             extensionRoots.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Adobe", "CEP", "extensions"));
             extensionRoots.Add(plan.TargetRoot);
-            // This is the same list object, not a copy, so the registered roots are added to
-            // extensionRoots too.
-            List<string> searchRoots = extensionRoots;
-            searchRoots.AddRange(InstallSafety.RegisteredRoots(InstallSafety.StateRoot));
+            extensionRoots.AddRange(InstallSafety.RegisteredRoots(InstallSafety.StateRoot));
             if (reportStatus != null) reportStatus("正在安装插件并备份旧版本…");
             // The target folder is always named ExtensionFolder. Older copies under other known
-            // names are found through the search roots, and the move records in the result list
+            // names are found through the extension roots, and the move records in the result list
             // them.
             KnotJournal stored = InstallSafety.Install(temp, Path.Combine(plan.TargetRoot, ExtensionFolder),
-                InstallSafety.FindCopies(searchRoots), BackupRoot, InstallSafety.StateRoot, null, null, reportStatus);
+                InstallSafety.FindCopies(extensionRoots), BackupRoot, InstallSafety.StateRoot, null, null, reportStatus);
 
             List<string> backupNames = new List<string>();
             foreach (KnotMove move in stored.Moves)
