@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -350,9 +349,9 @@ internal sealed class MenuPathGuide : Control
                 using(Pen outline=new Pen(stroke,active?1.5f:1)) { g.FillPath(fill,shape);g.DrawPath(outline,shape); }
                 // The number badge is a 20 px circle, inset 11 px and centered vertically in the
                 // 48 px box.
-                Rectangle number_oval=new Rectangle(r.X+11,r.Y+14,20,20);
-                using(Brush circle=new SolidBrush(active?Color.FromArgb(166,128,255):stroke)) g.FillEllipse(circle,number_oval);
-                TextRenderer.DrawText(g,(i+1).ToString(),number,number_oval,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
+                Rectangle numberOval=new Rectangle(r.X+11,r.Y+14,20,20);
+                using(Brush circle=new SolidBrush(active?Color.FromArgb(166,128,255):stroke)) g.FillEllipse(circle,numberOval);
+                TextRenderer.DrawText(g,(i+1).ToString(),number,numberOval,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
                 TextRenderer.DrawText(g,labels[i],text,new Rectangle(r.X+36,r.Y+2,r.Width-42,r.Height-4),active||done?Ink:Muted,TextFormatFlags.EndEllipsis|TextFormatFlags.VerticalCenter|TextFormatFlags.NoPadding);
                 if(i<steps.Length-1)
                 {
